@@ -12,7 +12,7 @@ namespace SaveTransfer
 
         static ushort CalcSaveChecksum(byte[] data)
         {
-            var output = (ushort)(UInt16.MaxValue);
+            var output = UInt16.MaxValue;
             // Covers bytes 4 up to 1391 only; the first four bytes are left out so the stored
             // checksum does not feed into its own value, and anything past 1392 bytes is ignored.
             for (int i = 4; i < 1392; ++i)
