@@ -75,7 +75,7 @@ namespace SaveTransfer
             saves = new List<byte[]>();
 
             var EXEpath = Environment.CurrentDirectory;
-            var DX2004Path = Path.Combine(new string[]
+            var DXSteamPath = Path.Combine(new string[]
             {
                     Environment.GetFolderPath(Environment.SpecialFolder.Personal),
                     "SEGA",
@@ -92,15 +92,15 @@ namespace SaveTransfer
                     "SAVEDATA"
             });
 
-            string saveFolder = DX2004Path;
+            string saveFolder = DXSteamPath;
 
             bool FoundSave = false;
 
             // The newer release's folder wins when both exist; the collection folder is only used
             // as a fallback.
-            if (Directory.Exists(DX2004Path))
+            if (Directory.Exists(DXSteamPath))
             {
-                Console.WriteLine("Found Steam saves at " + DX2004Path);
+                Console.WriteLine("Found Steam saves at " + DXSteamPath);
                 FoundSave = true;
             }
             else if (Directory.Exists(DXDCPath))
