@@ -74,7 +74,7 @@ namespace SaveTransfer
         {
             saves = new List<byte[]>();
 
-            var EXEpath = Environment.CurrentDirectory;
+            var currentPath = Environment.CurrentDirectory;
             var DXSteamPath = Path.Combine(new string[]
             {
                     Environment.GetFolderPath(Environment.SpecialFolder.Personal),
@@ -123,7 +123,7 @@ namespace SaveTransfer
 
             // An existing garden file is never overwritten; File.Copy would throw if the target
             // already existed.
-            if (File.Exists(Path.Combine(EXEpath,"savedata", "SONICADVENTURE_DX_CHAOGARDEN.snc")))
+            if (File.Exists(Path.Combine(currentPath,"savedata", "SONICADVENTURE_DX_CHAOGARDEN.snc")))
             {
                  Console.WriteLine("The Chao save file was not converted because your SADX 2004 savedata folder already contains a Chao save file.");
             }
@@ -140,7 +140,7 @@ namespace SaveTransfer
             // copies.
             for(int i = 1; i < 100; i++)
             {
-                string tempName = Path.Combine(EXEpath, "savedata", "SonicDX" + i.ToString("D2") + ".snc");
+                string tempName = Path.Combine(currentPath, "savedata", "SonicDX" + i.ToString("D2") + ".snc");
                                     
                 if (File.Exists(tempName))
                 {
@@ -180,10 +180,10 @@ namespace SaveTransfer
             foreach (var file in saves)
             {
                 //save to disk.
-                File.WriteAllBytes(Path.Combine(EXEpath, "savedata", "SonicDX" + (saveLocation + 1).ToString("D2") + ".snc"), saves[saveLocation]);
+                File.WriteAllBytes(Path.Combine(currentPath, "savedata", "SonicDX" + (saveLocation + 1).ToString("D2") + ".snc"), saves[saveLocation]);
                 
 
-                Console.WriteLine(" Converted save file:\n" + Path.Combine(EXEpath, "savedata", "SonicDX" + (saveLocation + 1).ToString("D2") + ".snc"));
+                Console.WriteLine(" Converted save file:\n" + Path.Combine(currentPath, "savedata", "SonicDX" + (saveLocation + 1).ToString("D2") + ".snc"));
                 
                 saveLocation++;
             }            
