@@ -50,9 +50,9 @@ namespace SaveTransfer
         /// </summary>
         static bool CheckSaveDuplicate(byte[] file)
         {
-            foreach (var i in saves)
+            foreach (var save in saves)
             {
-                if(Compare(file, i))
+                if(Compare(file, save))
                 {
                     Console.WriteLine("Duplicate save data found, file not added");
                     return true;
